@@ -60,9 +60,10 @@ namespace SyncLib
                 // The list is what publishing writes to hashes.json: [{path, size, hash}], paths with "/".
                 SyncFile[] list = await Request(settings, "GET " + api.ListUrl, token, async () =>
                     JsonSerializer.Deserialize<SyncFile[]>(await client.GetStringAsync(api.ListUrl, token), new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+                string LocalPath(SyncFile t) => t.Path.Replace('/', Path.DirectorySeparatorChar);
                 var local = syncTask.Files.ToDictionary(f => f.Path, StringComparer.Ordinal);
-                var remote = list.Select(t => t.Path.Replace('/', Path.DirectorySeparatorChar)).ToHashSet(StringComparer.Ordinal);
-                var wanted = list.Where(t => !local.TryGetValue(t.Path.Replace('/', Path.DirectorySeparatorChar), out SyncFile f)
+                var remote = list.Select(LocalPath).ToHashSet(StringComparer.Ordinal);
+                var wanted = list.Where(t => !local.TryGetValue(LocalPath(t), out SyncFile f)
                     || !string.Equals(f.Hash, t.Hash, StringComparison.OrdinalIgnoreCase)).ToArray();
 
                 var items = new List<SyncCompletionTaskItem>();
@@ -71,14 +72,15 @@ namespace SyncLib
                 for (int i = 0; i < wanted.Length; i++)
                 {
                     string path = wanted[i].Path;
-                    string rel = path.Replace('/', Path.DirectorySeparatorChar);
+                    string rel = LocalPath(wanted[i]);
+                    string url = api.FileUrl(path);
                     string outputpath = Path.Combine(tmppath, rel);
                     long before = done;
-                    await Request(settings, "GET " + api.FileUrl(path), token, async () =>
+                    await Request(settings, "GET " + url, token, async () =>
                     {
                         done = before;
                         Directory.CreateDirectory(Path.GetDirectoryName(outputpath));
-                        using (Stream response = await client.GetStreamAsync(api.FileUrl(path), token))
+                        using (Stream response = await client.GetStreamAsync(url, token))
                         using (GZipStream gzip = new GZipStream(response, CompressionMode.Decompress))
                         using (FileStream fs = File.Open(outputpath, FileMode.Create, FileAccess.Write, FileShare.None))
                         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
