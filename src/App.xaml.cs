@@ -111,7 +111,10 @@ namespace SyncUpdaterCore
                 using (Stream log = File.Open(Path.Combine(Path.GetTempPath(), "syncupdater.log"), FileMode.Create, FileAccess.Write, FileShare.Write))
                 using (StreamWriter writer = new StreamWriter(log))
                 {
-                    writer.WriteLine("First chance exceptions:\n\n" + string.Join("\n\n", Exceptions));
+                    lock (Exceptions)
+                    {
+                        writer.WriteLine("First chance exceptions:\n\n" + string.Join("\n\n", Exceptions));
+                    }
                     writer.WriteLine("\n\nSyncLib log:\n\n" + Synchronizer.GetDebugLog());
                     writer.Flush();
                     writer.Close();
@@ -128,6 +131,8 @@ namespace SyncUpdaterCore
             string dbgpath = Path.GetTempPath() + @"\crash.dat";
             // Fixed marker line that separates the sections of the report.
             string sep = "=====9g8y5389tygeg54oy4";
+            // The loop below walks e down to null, so the catch reports the exception kept here.
+            Exception original = e;
 
             try
             {
@@ -152,7 +157,10 @@ namespace SyncUpdaterCore
                     }
                     writer.WriteLine("Trace:");
                     writer.WriteLine(sep);
-                    writer.WriteLine("First chance exceptions:\n\n" + string.Join("\n\n", Exceptions));
+                    lock (Exceptions)
+                    {
+                        writer.WriteLine("First chance exceptions:\n\n" + string.Join("\n\n", Exceptions));
+                    }
                     writer.WriteLine("\n\nSyncLib log:\n\n" + Synchronizer.GetDebugLog());
                     writer.Flush();
                     writer.Close();
@@ -166,7 +174,7 @@ namespace SyncUpdaterCore
             {
                 // If writing the report fails, both exceptions are shown and the process is not
                 // exited here.
-                System.Windows.MessageBox.Show(string.Format("Caught exception in unhandled exception handler:\n{0}\n\nOriginal exception:\n{1}", e2.ToString(), e.ToString()));
+                System.Windows.MessageBox.Show(string.Format("Caught exception in unhandled exception handler:\n{0}\n\nOriginal exception:\n{1}", e2.ToString(), original.ToString()));
             }
         }
         private void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)

@@ -252,7 +252,8 @@ namespace SyncUpdaterCore
                 LblStatus.Text = "Calculating hashes...";
             }
             tmppath = ((string)(JValue)App.Config["tmppath"]);
-            // The task is fire-and-forget, so every failure path must report and exit on its own.
+            // The task is fire-and-forget: its own failure paths report and exit, and an exception
+            // thrown out of it (a scan or a json file that cannot be written) does so in the continuation.
             _ = Task.Run(async () =>
             {
                 var tresult = await SyncTask.GetSyncTask(Path.Combine(App.GetExecutablePath(), ((string)(JValue)App.Config["basepath"])), (done, total) =>
@@ -352,7 +353,13 @@ namespace SyncUpdaterCore
                     return;
                 }
                 UpdateCompleted(rresult.ResultData);
-            });
+            }).ContinueWith(t => Dispatcher.Invoke(new Action(() =>
+            {
+                ended = true;
+                App.DumpLog();
+                MessageBox.Show(t.Exception.InnerException.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                Environment.Exit(1);
+            })), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
