@@ -26,7 +26,7 @@ namespace SyncUpdaterCore
             InitializeComponent();
             // A missing "title" key falls back to the default caption. A present key is read as a
             // string, so it is expected to hold a JSON string value.
-            Title = (App.Config["title"]==null) ? defaulttitle : ((JValue)App.Config["title"]).Value<string>();
+            Title = (App.Config["title"]==null) ? defaulttitle : App.Config["title"].Value<string>();
             StartUpdating();
         }
         private void LaunchApp()
@@ -38,13 +38,13 @@ namespace SyncUpdaterCore
             }));
             // With an empty "apppath" nothing is started, but the updater still marks itself ended
             // and exits with code 0.
-            if(((string)(JValue)App.Config["apppath"]) != "")
+            if((string)App.Config["apppath"] != "")
             {
                 try
                 {
                     // A portable install passes "--portable" on to the application so it runs in
                     // the same mode.
-                    Process.Start(Path.Combine(App.GetExecutablePath(), ((string)(JValue)App.Config["apppath"])), (App.PortableMode ? "--portable" : ""));
+                    Process.Start(Path.Combine(App.GetExecutablePath(), (string)App.Config["apppath"]), (App.PortableMode ? "--portable" : ""));
                 }
                 catch(Exception ex)
                 {
@@ -68,7 +68,7 @@ namespace SyncUpdaterCore
         private void UpdateCompleted(SyncCompletionTaskItem[] items)
         {
             JArray arr = new JArray();
-            string rpath = Path.Combine(((string)(JValue)App.Config["tmppath"]), "diff.json");
+            string rpath = Path.Combine((string)App.Config["tmppath"], "diff.json");
             int size = items.Length;
             // An empty change list needs no elevated finisher, so the application is launched
             // straight away.
@@ -104,7 +104,7 @@ namespace SyncUpdaterCore
                 // works only when UseShellExecute is true. The diff path is wrapped in quotes so a
                 // temp path with spaces stays one argument. Portable mode reads a different config
                 // key to find the finisher.
-                Process p = Process.Start(new ProcessStartInfo(Path.Combine(App.GetExecutablePath(), ((string)(JValue)App.Config[(App.PortableMode ? "updatefinisherportable" : "updatefinisher")])),
+                Process p = Process.Start(new ProcessStartInfo(Path.Combine(App.GetExecutablePath(), (string)App.Config[(App.PortableMode ? "updatefinisherportable" : "updatefinisher")]),
                     string.Format("\"{0}\"",rpath))
                 {
                     UseShellExecute = true,
@@ -137,7 +137,7 @@ namespace SyncUpdaterCore
             // The 1 MiB buffer matches the read size used below.
             byte[] buf = new byte[1 * 1024 * 1024];
             string hashesout = Path.Combine(App.GetExecutablePath(), "hashes.json");
-            string filesout = Path.Combine(App.GetExecutablePath(), ((string)(JValue)App.Config["dstpath"]));
+            string filesout = Path.Combine(App.GetExecutablePath(), (string)App.Config["dstpath"]);
             long total = 0, done = 0, cdone;
             JArray arr = new JArray();
             int size = task.Files.Length;
@@ -245,18 +245,18 @@ namespace SyncUpdaterCore
             if(App.Config["apiurl"] != null)
             {
                 LblStatus.Text = "Checking for updates...";
-                api = new SyncAPI(((string)(JValue)App.Config["apiurl"]), ((string)(JValue)App.Config["dlroot"]), ((string)(JValue)App.Config["apiid"]));
+                api = new SyncAPI((string)App.Config["apiurl"], (string)App.Config["dlroot"], (string)App.Config["apiid"]);
             }
             else
             {
                 LblStatus.Text = "Calculating hashes...";
             }
-            tmppath = ((string)(JValue)App.Config["tmppath"]);
+            tmppath = (string)App.Config["tmppath"];
             // The task is fire-and-forget: its own failure paths report and exit, and an exception
             // thrown out of it (a scan or a json file that cannot be written) does so in the continuation.
             _ = Task.Run(async () =>
             {
-                var tresult = await SyncTask.GetSyncTask(Path.Combine(App.GetExecutablePath(), ((string)(JValue)App.Config["basepath"])), (done, total) =>
+                var tresult = await SyncTask.GetSyncTask(Path.Combine(App.GetExecutablePath(), (string)App.Config["basepath"]), (done, total) =>
                 {
                     // A total of zero reports 0 instead of dividing. Updates smaller than 0.1
                     // points are dropped to avoid flooding the dispatcher. For example, after
