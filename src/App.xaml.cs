@@ -179,15 +179,14 @@ namespace SyncUpdaterCore
         }
         private void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
-            Exception e = (Exception)args.ExceptionObject;
-            UnhandledExceptionHandler(e);
+            UnhandledExceptionHandler((Exception)args.ExceptionObject);
         }
         private void TaskScheduler_UnobservedTaskException(object sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
         {
             Exception ex = e.Exception;
             // Unwraps nested AggregateExceptions down to the first inner exception, so the skip
             // list below is matched against the real fault's type and trace.
-            while (ex is AggregateException aggexception)
+            while (ex is AggregateException)
                 ex = ex.InnerException;
 
             // Exception lists (first is exception type, second is a list of inner string declarations in its stack trace)
@@ -245,7 +244,7 @@ namespace SyncUpdaterCore
                         return;
                     }
                 }
-                SyncLib.Debug.DTrace.Log("TaskException", "Unknown Stack Trace (" + ext + "):\n" + trace.ToString());
+                SyncLib.Debug.DTrace.Log("TaskException", "Unknown Stack Trace (" + ext + "):\n" + trace);
             }
             else
             {

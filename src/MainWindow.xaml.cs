@@ -54,7 +54,7 @@ namespace SyncUpdaterCore
                         // not shown on the way out.
                         ended = true;
                         App.DumpLog();
-                        MessageBox.Show(string.Format("Failed to start application:\n{0}\n{1}", ex.ToString(), ex.StackTrace.ToString()), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        MessageBox.Show(string.Format("Failed to start application:\n{0}\n{1}", ex.ToString(), ex.StackTrace), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         Environment.Exit(1);
                     }));
                 }
