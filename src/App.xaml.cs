@@ -166,7 +166,7 @@ namespace SyncUpdaterCore
                     writer.Close();
                 }
                 System.Windows.MessageBox.Show("Unfortunately, the updater has crashed :(\nPlease send the crash report opened after you click OK to the developers.", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
-                Process.Start("notepad", Path.GetTempPath() + @"\crash.dat");
+                Process.Start("notepad", dbgpath);
                 // Exits with code 1 only after the report is written and opened.
                 Environment.Exit(1);
             }

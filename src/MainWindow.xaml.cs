@@ -134,8 +134,7 @@ namespace SyncUpdaterCore
         private void HashesReady(SyncTask task)
         {
 
-            // The 1 MiB buffer matches the read size used below.
-            byte[] buf = new byte[1 * 1024 * 1024];
+            byte[] buf = new byte[1024 * 1024];
             string hashesout = Path.Combine(App.GetExecutablePath(), "hashes.json");
             string filesout = Path.Combine(App.GetExecutablePath(), (string)App.Config["dstpath"]);
             long total = 0, done = 0, cdone;
@@ -194,7 +193,7 @@ namespace SyncUpdaterCore
                             cdone = 0;
                             while(m > 0)
                             {
-                                m = fs.Read(buf, 0, 1024 * 1024);
+                                m = fs.Read(buf, 0, buf.Length);
                                 if(m > 0)
                                 {
                                     gzip.Write(buf, 0, m);
