@@ -218,24 +218,24 @@ namespace SyncUpdaterCore
                     new string[] {"jtflw.gfoyf.dwkns" }
                 } }
             };
-            string ext = ex.GetType().ToString();
+            string exceptiontype = ex.GetType().ToString();
             // An exception is ignored only when its type is listed and, for one of that type's
             // entries, every string in the entry appears in the formatted trace. An empty entry
             // always matches, so that type is always ignored.
-            if (list.ContainsKey(ext))
+            if (list.ContainsKey(exceptiontype))
             {
                 // The entries are compared against the format FormatStackTrace produces, such as
                 // "Void Rebex.Net.ProxySocket.htfr()". Changing that format changes which
                 // exceptions are ignored.
                 string trace = FormatStackTrace(ex);
-                int max = list[ext].Length;
+                int max = list[exceptiontype].Length;
                 for (int i = 0; i < max; i++)
                 {
-                    int len = list[ext][i].Length;
+                    int len = list[exceptiontype][i].Length;
                     int j;
                     for (j = 0; j < len; j++)
                     {
-                        if (!trace.Contains(list[ext][i][j], StringComparison.Ordinal))
+                        if (!trace.Contains(list[exceptiontype][i][j], StringComparison.Ordinal))
                             break;
                     }
                     if (j == len)       // Good list
@@ -244,7 +244,7 @@ namespace SyncUpdaterCore
                         return;
                     }
                 }
-                SyncLib.Debug.DTrace.Log("TaskException", "Unknown Stack Trace (" + ext + "):\n" + trace);
+                SyncLib.Debug.DTrace.Log("TaskException", "Unknown Stack Trace (" + exceptiontype + "):\n" + trace);
             }
             else
             {
@@ -254,7 +254,7 @@ namespace SyncUpdaterCore
                     e.SetObserved();
                     return;
                 }
-                SyncLib.Debug.DTrace.Log("TaskException", "Unknown type: " + ext);
+                SyncLib.Debug.DTrace.Log("TaskException", "Unknown type: " + exceptiontype);
             }
 
             // Anything not ignored goes to the crash handler with the original aggregate, which

@@ -68,7 +68,7 @@ namespace SyncUpdaterCore
         private void UpdateCompleted(SyncCompletionTaskItem[] items)
         {
             JArray arr = new JArray();
-            string rpath = Path.Combine((string)App.Config["tmppath"], "diff.json");
+            string diffpath = Path.Combine((string)App.Config["tmppath"], "diff.json");
             int size = items.Length;
             // An empty change list needs no elevated finisher, so the application is launched
             // straight away.
@@ -92,7 +92,7 @@ namespace SyncUpdaterCore
             }
             // diff.json must be fully written and flushed before the finisher starts, because the
             // finisher receives only its path.
-            using (FileStream fs = File.Open(rpath, FileMode.Create, FileAccess.Write, FileShare.Write))
+            using (FileStream fs = File.Open(diffpath, FileMode.Create, FileAccess.Write, FileShare.Write))
             using (StreamWriter sw = new StreamWriter(fs))
             {
                 sw.Write(arr.ToString());
@@ -105,7 +105,7 @@ namespace SyncUpdaterCore
                 // temp path with spaces stays one argument. Portable mode reads a different config
                 // key to find the finisher.
                 Process p = Process.Start(new ProcessStartInfo(Path.Combine(App.GetExecutablePath(), (string)App.Config[(App.PortableMode ? "updatefinisherportable" : "updatefinisher")]),
-                    string.Format("\"{0}\"",rpath))
+                    string.Format("\"{0}\"",diffpath))
                 {
                     UseShellExecute = true,
                     Verb = "runas",
